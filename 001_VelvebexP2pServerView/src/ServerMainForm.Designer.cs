@@ -151,12 +151,12 @@ namespace Velvebex.P2pServer.View
             this.mdoLogDataGridView.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.mdoLogDataGridView.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.AllCells;
             this.mdoLogDataGridView.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.mdoLogDataGridView.ColumnHeadersVisible = false;
             this.mdoLogDataGridView.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             this.mdoDatetimeColumn,
             this.mdoLogItemColumn});
+            this.mdoLogDataGridView.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.AllCells;
             this.mdoLogDataGridView.Location = new System.Drawing.Point(3, 34);
             this.mdoLogDataGridView.MultiSelect = false;
             this.mdoLogDataGridView.Name = "mdoLogDataGridView";
@@ -352,12 +352,12 @@ namespace Velvebex.P2pServer.View
             this.queryResultDataGridView.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.queryResultDataGridView.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.AllCells;
             this.queryResultDataGridView.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.queryResultDataGridView.ColumnHeadersVisible = false;
             this.queryResultDataGridView.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             this.Datetime,
             this.Msg});
+            this.queryResultDataGridView.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.AllCells;
             this.queryResultDataGridView.Location = new System.Drawing.Point(3, 34);
             this.queryResultDataGridView.MultiSelect = false;
             this.queryResultDataGridView.Name = "queryResultDataGridView";

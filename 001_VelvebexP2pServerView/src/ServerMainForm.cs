@@ -72,8 +72,7 @@ namespace Velvebex.P2pServer.View
             startButton.Enabled = false;
             stopButton.Enabled = true;
             startToolStripStatusLabel.Text = String.Format("Start at {0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            // Each start appends the current port, but the listener binds Ports[0], the value from
-            // the first start.
+            // Each start appends the current port, and the listener binds the port this start added.
             this.Ports.Add((int)udpPortNumericUpDown.Value);
             try
             {
@@ -93,7 +92,7 @@ namespace Velvebex.P2pServer.View
                 control.StartPushDeviceOffMessage(3 * 60);
                 control.StartSaveDeviceRecords(5);
 
-                listener = new UdpClient(Ports[0]);
+                listener = new UdpClient(Ports[Ports.Count - 1]);
                 this.serverBackgroundWorker.RunWorkerAsync(listener);
                 string msg = String.Format("P2P Server started, found {0} devies in DB.", control.DeviceList.Count);
                 SysUtils.WriteLog(msg);
@@ -183,6 +182,11 @@ namespace Velvebex.P2pServer.View
             if (logsIndex > 100000) logsIndex = 0;
             logs.Add(String.Format("{0}_{1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"), logsIndex++), value.ToString());
 
+            // The live grid is kept like the query grid: emptied at 1000 rows, the new row selected.
+            if (this.mdoLogDataGridView.Rows.Count >= 1000) this.mdoLogDataGridView.Rows.Clear();
+            int li = this.mdoLogDataGridView.Rows.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"), value);
+            this.mdoLogDataGridView.Rows[li + 1].Cells[0].Selected = true;
+
             string queryText = this.p2pCodeTextBox.Text.Trim();
             string logItem = value.ToString();
             // Live rows go to the query grid only when the P2P code box is non-blank and the
@@ -199,8 +203,9 @@ namespace Velvebex.P2pServer.View
 
         private void clearButton_Click(object sender, EventArgs e)
         {
-            // Only the stored entries are cleared; rows already in the grids stay.
+            // The stored entries and the live grid are cleared; the query grid keeps its rows.
             logs.Clear();
+            mdoLogDataGridView.Rows.Clear();
         }
 
         #region transit server handlers
@@ -229,7 +234,7 @@ namespace Velvebex.P2pServer.View
             // An empty P2P code box matches every stored entry, since Contains("") is true.
             foreach(var v in logs)
             {
-                if(v.Value.Contains(this.p2pCodeTextBox.Text))
+                if(v.Value.Contains(queryText))
                     this.queryResultDataGridView.Rows.Add(v.Key, v.Value);
             }
         }

@@ -453,6 +453,7 @@ namespace Velvebex.P2pServer.Controllers
                     Array.Copy(BitConverter.GetBytes((ushort)4), 0, ot, 6, 2);
                     Array.Copy(BitConverter.GetBytes(cs), 0, ot, 24, 4);
                     {
+                        udp.Send(ot, ot.Length, deviceIpe);
                         serverBackgroundWorker.ReportProgress(0, string.Format("Transit request from {0}, {1} to {2} at {3}, {4}", remoteIpe.Address.ToString(), remoteIpe.Port, macString, deviceIpe.Address.ToString(), deviceIpe.Port));
                         status.TransitConnectRequest++;
                     }

@@ -73,11 +73,12 @@ namespace Velvebex.P2pServer.Controllers
         public static bool IsCorrectDevice(byte[] macBytes, Device device)
         {
             bool rst = true;
-            // Only the first six bytes are compared; both arrays must hold at least six bytes or
-            // indexing throws.
+            // Only the first six bytes are compared; macBytes must hold at least six bytes and the
+            // address twelve hex digits, or this throws.
+            var deviceBytes = ConvertToByte(device.PhysicalAddress);
             for (int i = 0; i < 6; i++)
             {
-                if (macBytes[i] != device.PhysicalAddress[i])
+                if (macBytes[i] != deviceBytes[i])
                 {
                     rst = false;
                     break;

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Velvebex.P2pServer.WebApp.WebApiApplication" Language="C#" %>

@@ -1,0 +1,22 @@
+CREATE TABLE IF NOT EXISTS rdp_Device (
+    GDID uniqueidentifier NOT NULL PRIMARY KEY,
+    PhysicalAddress nvarchar(12),
+    CreateDate datetime NOT NULL,
+    P2pKey int,
+    IpAddress nvarchar(32),
+    IpPort int,
+    P2pServerIp nvarchar(32),
+    P2pServerPort int,
+    PushServerIp nvarchar(32),
+    PushServerPort int,
+    DeviceNumber bigint,
+    Password nvarchar(8),
+    Model nvarchar(30),
+    SerialNumber nvarchar(30),
+    Label nvarchar(50),
+    Remark nvarchar(150),
+    LastUpdatedUID uniqueidentifier,
+    LastUpdatedDate datetime NOT NULL,
+    LocalIpAddress nvarchar(32),
+    LocalIpPort int
+);
