@@ -62,6 +62,18 @@ namespace Velvebex.P2pServer.Tests
             worker.RunWorkerAsync();
         }
 
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        public static int FreePort()
+        {
+            using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+        }
+
         public int Port { get { return ((IPEndPoint)Udp.Client.LocalEndPoint).Port; } }
 
         public bool Reported(string text)
@@ -183,7 +195,10 @@ namespace Velvebex.P2pServer.Tests
                 var closer = new System.Windows.Forms.Timer { Interval = 200 };
                 closer.Tick += (s, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != host && f != form).ToList()) f.Close(); };
                 closer.Start();
-                ((Button)form.Controls.Find(button, true)[0]).PerformClick();
+                // As a user would, bring up the button's tab first: a button on a hidden tab ignores PerformClick.
+                var clicked = (Button)form.Controls.Find(button, true)[0];
+                ((TabControl)clicked.Parent.Parent).SelectedTab = (TabPage)clicked.Parent;
+                clicked.PerformClick();
                 closer.Dispose();
                 return 0;
             });
@@ -197,18 +212,6 @@ namespace Velvebex.P2pServer.Tests
         public static string[] Rows(Form form, string grid)
         {
             return Run(() => Find<DataGridView>(form, grid).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[1].Value)).Where(v => v != "").ToArray());
-        }
-
-        public static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 50 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
-
-        public static int FreePort()
-        {
-            using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                return ((IPEndPoint)u.Client.LocalEndPoint).Port;
         }
     }
 }

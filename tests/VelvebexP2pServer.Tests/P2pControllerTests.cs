@@ -148,7 +148,7 @@ namespace Velvebex.P2pServer.Tests
                 Assert.Equal(device.Port, BitConverter.ToInt32(toClient, 12));
                 Assert.Equal(new byte[] { 192, 168, 1, 20 }, Part(toClient, 16, 4));
                 Assert.Equal(4000, BitConverter.ToInt32(toClient, 20));
-                Assert.True(Ui.WaitFor(() => server.Control.Status.ConnectRequest == 1));
+                Assert.True(Server.WaitFor(() => server.Control.Status.ConnectRequest == 1));
 
                 client.Request(4, new byte[6], data);
                 Assert.Equal(new byte[16], Part(client.Receive(), 8, 16));
@@ -164,7 +164,7 @@ namespace Velvebex.P2pServer.Tests
             device.Send(6, Utils.SimGen(sum, Peer.Key + 1), Peer.Cat(body, BitConverter.GetBytes(sum)));
             device.Send(6, Utils.SimGen(sum, Peer.Key), Peer.Cat(body, BitConverter.GetBytes(sum)));
             Assert.True(server.Reported("receive connect request to 10.0.0.9, 7000"));
-            Assert.Equal(1, server.Control.Status.ReceiveConnectRequest);
+            Assert.True(Server.WaitFor(() => server.Control.Status.ReceiveConnectRequest == 1));
         }
 
         [Fact]
@@ -179,7 +179,7 @@ namespace Velvebex.P2pServer.Tests
                 var toDevice = device.Receive();
                 Assert.Equal(new byte[] { 127, 0, 0, 1 }, Part(toDevice, 8, 4));
                 Assert.Equal(server.Port, BitConverter.ToInt32(toDevice, 12));
-                Assert.True(Ui.WaitFor(() => server.Control.Status.TransitConnectRequest == 1));
+                Assert.True(Server.WaitFor(() => server.Control.Status.TransitConnectRequest == 1));
 
                 device.Request(5, Peer.Mac, new byte[0]);
                 Assert.True(server.Reported("Transit Device A1B2C30DE5F6"));
@@ -213,7 +213,7 @@ namespace Velvebex.P2pServer.Tests
 
             server.Control.StartSaveDeviceRecords(1);
             device.Heartbeat(Peer.Mac, 4001);
-            Assert.True(Ui.WaitFor(() => SavedLocalPort() == 4001));
+            Assert.True(Server.WaitFor(() => SavedLocalPort() == 4001));
         }
 
         [Fact]
@@ -241,7 +241,7 @@ namespace Velvebex.P2pServer.Tests
                 request.Result.Response.Close();
                 Assert.Equal(lastSeen.ToString("yyyy-MM-dd HH:mm:ss"), WebUtils.Decrypt(form["token"]));
                 Assert.Contains("\"PhysicalAddress\":\"A1B2C30DE5F6\"", form["id"]);
-                Assert.True(Ui.WaitFor(() => File.Exists("log.txt") && File.ReadAllText("log.txt").Contains("A1B2C30DE5F6")));
+                Assert.True(Server.WaitFor(() => File.Exists("log.txt") && File.ReadAllText("log.txt").Contains("A1B2C30DE5F6")));
             }
         }
     }

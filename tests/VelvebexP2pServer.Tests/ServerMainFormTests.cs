@@ -25,7 +25,7 @@ namespace Velvebex.P2pServer.Tests
 
         int Start()
         {
-            var port = Ui.FreePort();
+            var port = Server.FreePort();
             Ui.Run(() => Ui.Find<NumericUpDown>(form, "udpPortNumericUpDown").Value = port);
             Ui.Click(form, "startButton");
             return port;
@@ -33,7 +33,7 @@ namespace Velvebex.P2pServer.Tests
 
         bool LiveShows(string text)
         {
-            return Ui.WaitFor(() => Ui.Rows(form, "mdoLogDataGridView").Any(r => r.Contains(text)));
+            return Server.WaitFor(() => Ui.Rows(form, "mdoLogDataGridView").Any(r => r.Contains(text)));
         }
 
         static void Connect(int port)
@@ -82,11 +82,7 @@ namespace Velvebex.P2pServer.Tests
         {
             Connect(Start());
             Assert.True(LiveShows("Send info"));
-            Ui.Run(() =>
-            {
-                Ui.Find<TabControl>(form, "mainTabControl").SelectedIndex = 1;
-                return Ui.Find<TextBox>(form, "p2pCodeTextBox").Text = "a1b2c30de5f6";
-            });
+            Ui.Run(() => Ui.Find<TextBox>(form, "p2pCodeTextBox").Text = "a1b2c30de5f6");
             Ui.Click(form, "queryButton");
             Assert.Contains(Ui.Rows(form, "queryResultDataGridView"), r => r.Contains("A1B2C30DE5F6"));
         }
@@ -106,7 +102,7 @@ namespace Velvebex.P2pServer.Tests
         {
             Connect(Start());
             Ui.Click(form, "statusButton");
-            Assert.True(Ui.WaitFor(() => Ui.Find<Label>(form, "statusLabel").Text.StartsWith("Devices:1, online:1, transit:0, R:1, RR:0, TR:0 at ")));
+            Assert.True(Server.WaitFor(() => Ui.Find<Label>(form, "statusLabel").Text.StartsWith("Devices:1, online:1, transit:0, R:1, RR:0, TR:0 at ")));
         }
     }
 }
