@@ -102,6 +102,12 @@ namespace Velvebex.P2pServer.View
             {
                 SysUtils.WriteLog(ex.Message + Environment.NewLine + ex.StackTrace);
                 AddRowToLogView(0,"Start P2P Server error: " + ex.Message);
+                // The timers of a start that failed are stopped, so they do not run beside the next start's.
+                if (control != null)
+                {
+                    control.StopPushDeviceOffMessage();
+                    control.StopSaveDeviceRecords();
+                }
                 // The error is written to the log file and the view before it is passed to the
                 // caller.
                 throw ex;
@@ -185,7 +191,7 @@ namespace Velvebex.P2pServer.View
             // The live grid is kept like the query grid: emptied at 1000 rows, the new row selected.
             if (this.mdoLogDataGridView.Rows.Count >= 1000) this.mdoLogDataGridView.Rows.Clear();
             int li = this.mdoLogDataGridView.Rows.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"), value);
-            this.mdoLogDataGridView.Rows[li + 1].Cells[0].Selected = true;
+            this.mdoLogDataGridView.Rows[li].Cells[0].Selected = true;
 
             string queryText = this.p2pCodeTextBox.Text.Trim();
             string logItem = value.ToString();
@@ -197,7 +203,7 @@ namespace Velvebex.P2pServer.View
                 // that.
                 if (this.queryResultDataGridView.Rows.Count >= 1000) this.queryResultDataGridView.Rows.Clear();
                 int ri = this.queryResultDataGridView.Rows.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff"), value);
-                this.queryResultDataGridView.Rows[ri + 1].Cells[0].Selected = true;
+                this.queryResultDataGridView.Rows[ri].Cells[0].Selected = true;
             }
         }
 
@@ -256,24 +262,30 @@ namespace Velvebex.P2pServer.View
 
         private void statusBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
+            // Before the first start there is no server to report on.
+            if (control == null) return;
             int devcices = control.DeviceList.Count;
             int onlies = 0;
             int transits = control.TransitList.Count;
             int online_transits = 0;
             DateTime now = DateTime.Now;
-            foreach (Device sd in control.DeviceList)
+            // The lists are counted under the server's lock, as its receive thread adds to them.
+            lock (control.SyncRoot)
             {
-                TimeSpan ts = now - sd.LastUpdatedDate;
-                // Online means updated under 30 minutes ago; 29.9 minutes counts, 30 does not.
-                if (ts.TotalMinutes < 30)
-                    onlies++;
-            }
-            online_transits = 0;
-            foreach (Transit t in control.TransitList)
-            {
-                TimeSpan ts = now - t.LastUpdatedDate;
-                if (ts.TotalMinutes < 30)
-                    online_transits++;
+                foreach (Device sd in control.DeviceList)
+                {
+                    TimeSpan ts = now - sd.LastUpdatedDate;
+                    // Online means updated under 30 minutes ago; 29.9 minutes counts, 30 does not.
+                    if (ts.TotalMinutes < 30)
+                        onlies++;
+                }
+                online_transits = 0;
+                foreach (Transit t in control.TransitList)
+                {
+                    TimeSpan ts = now - t.LastUpdatedDate;
+                    if (ts.TotalMinutes < 30)
+                        online_transits++;
+                }
             }
             // The transit figure reported is the online count, not the total list size.
             transits = online_transits;

@@ -151,11 +151,12 @@ namespace Velvebex.P2pServer.Tests
             return Receive();
         }
 
-        /// <summary>Connect request (4) or transit (5, 7): the MAC, extra bytes, then their sum.</summary>
-        public void Request(ushort cmd, byte[] mac, byte[] extra)
+        /// <summary>Connect request (4) or transit (5, 7): the MAC, extra bytes, then their sum, signed with the key if one is given.</summary>
+        public void Request(ushort cmd, byte[] mac, byte[] extra, int? key = null)
         {
             var body = Cat(mac, extra);
-            Send(cmd, 0, Cat(body, BitConverter.GetBytes(Sum(body, 0, body.Length))));
+            var sum = Sum(body, 0, body.Length);
+            Send(cmd, key.HasValue ? Utils.SimGen(sum, key.Value) : 0, Cat(body, BitConverter.GetBytes(sum)));
         }
 
         public void Dispose()

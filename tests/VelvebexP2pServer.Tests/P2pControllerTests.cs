@@ -181,8 +181,10 @@ namespace Velvebex.P2pServer.Tests
                 Assert.Equal(server.Port, BitConverter.ToInt32(toDevice, 12));
                 Assert.True(Server.WaitFor(() => server.Control.Status.TransitConnectRequest == 1));
 
-                device.Request(5, Peer.Mac, new byte[0]);
+                device.Request(5, Peer.Mac, new byte[0], Peer.Key);
                 Assert.True(server.Reported("Transit Device A1B2C30DE5F6"));
+                // Another peer's connect for the MAC, not signed with the device's key, is not taken.
+                stranger.Request(5, Peer.Mac, new byte[0], Peer.Key + 1);
                 var hello = Encoding.ASCII.GetBytes("hello device");
                 software.Udp.Send(hello, hello.Length, new IPEndPoint(IPAddress.Loopback, server.Port));
                 Assert.Equal(hello, device.Receive());
@@ -194,6 +196,26 @@ namespace Velvebex.P2pServer.Tests
                 Assert.True(server.Reported("unknown data from 127.0.0.1," + stranger.Port));
                 stranger.Send(9, 0, new byte[8]);
                 Assert.True(server.Reported("unknown p2p cmd from 127.0.0.1," + stranger.Port));
+            }
+        }
+
+        [Fact]
+        public void RegisterAgainAfterAFailedSaveKeepsTheDevicesNewAddress()
+        {
+            var guid = Guid.NewGuid();
+            device.Hello(2, guid, Peer.Mac);
+            var other = new byte[] { 0x0A, 0x0B, 0x0C, 0x0D, 0x0E, 0x0F };
+            device.Hello(2, Guid.NewGuid(), other);
+            // The other device's row is deleted, so saving its heartbeat fails on the next register.
+            using (var db = new P2pServerContext())
+                db.Database.ExecuteSqlCommand("DELETE FROM rdp_Device WHERE PhysicalAddress = '0A0B0C0D0E0F'");
+            device.Heartbeat(other);
+            using (var moved = new Peer(server.Port))
+            {
+                Assert.Equal(2, Cmd(moved.Hello(2, guid, Peer.Mac)));
+                using (var db = new P2pServerContext())
+                    Assert.Equal(moved.Port, db.Devices.Find(guid).IpPort);
+                Assert.Equal(moved.Port, server.Control.DeviceList.Single(d => d.GDID == guid).IpPort);
             }
         }
 

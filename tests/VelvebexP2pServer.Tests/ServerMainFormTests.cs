@@ -98,6 +98,15 @@ namespace Velvebex.P2pServer.Tests
         }
 
         [Fact]
+        public void StatusBeforeStartEndsWithoutAnError()
+        {
+            var label = Ui.Find<Label>(form, "statusLabel");
+            Ui.Run(() => label.Text = "not yet");
+            Ui.Click(form, "statusButton");
+            Assert.True(Server.WaitFor(() => Ui.Run(() => label.Text) == ""));
+        }
+
+        [Fact]
         public void StatusShowsDevicesOnlineTransitAndCounters()
         {
             Connect(Start());

@@ -8,6 +8,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
+using System.Data.Entity.Migrations;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -32,6 +33,7 @@ namespace Velvebex.P2pServer.Controllers
         private System.Timers.Timer saveDeviceTimer;
         private long needSaveRecordCount = 0;
         private bool _lockDb;
+        private readonly object syncRoot = new object();
         private string _DeviceOffPushUrl;
 
         public P2pController()
@@ -47,6 +49,8 @@ namespace Velvebex.P2pServer.Controllers
         {
             var start = DateTime.Now;
             var startDate = DateTime.Now.AddDays(-1);
+            if (db != null)
+                db.Dispose();
             db = new P2pServerContext();
             _DeviceList = db.Devices.Where(x => x.LastUpdatedDate >= startDate).ToList();
             Velvebex.Common.SysUtils.WriteLog(string.Format("InitDeviceList, cost {0}ms", (DateTime.Now - start).TotalMilliseconds));
@@ -96,6 +100,17 @@ namespace Velvebex.P2pServer.Controllers
         }
 
         /// <summary>
+        /// Lock for the device list, the transit list and the database context.
+        /// </summary>
+        public object SyncRoot
+        {
+            get
+            {
+                return syncRoot;
+            }
+        }
+
+        /// <summary>
         /// 保存改变至数据库
         /// </summary>
         public void SaveChanges()
@@ -110,7 +125,8 @@ namespace Velvebex.P2pServer.Controllers
                         break;
                     }
                 }
-                db.SaveChanges();
+                lock (syncRoot)
+                    db.SaveChanges();
             }
             catch (Exception ex)
             {
@@ -174,6 +190,7 @@ namespace Velvebex.P2pServer.Controllers
             // 超时并且处理完成
             if (needSaveRecordCount > 0 && _lockDb == false)
             {
+                Monitor.Enter(syncRoot);
                 _lockDb = true;
                 needSaveRecordCount = 0;
                 try
@@ -192,7 +209,7 @@ namespace Velvebex.P2pServer.Controllers
                             rebuild = true;
                             i++;
                             // Update original values from the database 
-                            ((DbUpdateException)ex).Entries.AsParallel().ForAll(entry =>
+                            ((DbUpdateException)ex).Entries.ToList().ForEach(entry =>
                             {
                                 var databaseValues = entry.GetDatabaseValues();
                                 if (databaseValues != null)
@@ -225,6 +242,7 @@ namespace Velvebex.P2pServer.Controllers
                     ExceptionHandle(ex);
                 }
                 _lockDb = false;
+                Monitor.Exit(syncRoot);
             }
         }
         private void pushDeviceOffMessageTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -240,11 +258,20 @@ namespace Velvebex.P2pServer.Controllers
             }
             var start = DateTime.Now.AddMilliseconds(-timeout * 2);
             var end = DateTime.Now.AddMilliseconds(-timeout);
-            var deviceList = DeviceList.Where(x => x.LastUpdatedDate > start && x.LastUpdatedDate <= (end)).ToList();
+            List<Device> deviceList;
+            lock (syncRoot)
+                deviceList = DeviceList.Where(x => x.LastUpdatedDate > start && x.LastUpdatedDate <= (end)).ToList();
 
             if (deviceList.Count > 0)
             {
-                deviceList.AsParallel().ForAll(d => PushDeviceOffMessage(d, timeout, sw));
+                try
+                {
+                    deviceList.AsParallel().ForAll(d => PushDeviceOffMessage(d, timeout, sw));
+                }
+                catch (Exception ex)
+                {
+                    ExceptionHandle(ex);
+                }
             }
             if (sw != null)
             {
@@ -268,7 +295,8 @@ namespace Velvebex.P2pServer.Controllers
             var ts = dt - d.LastUpdatedDate;
             var log = string.Format("{0} {1} - {2} = {3:N3}mins", d.PhysicalAddress, dt.ToString("yyyy-MM-dd HH:mm:ss"), d.LastUpdatedDate.ToString("yyyy-MM-dd HH:mm:ss"), ts.TotalMinutes);
             if (sw != null)
-                sw.WriteLine(string.Format("{0} {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), log));
+                lock (sw)
+                    sw.WriteLine(string.Format("{0} {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), log));
             PushDeviceOffMessage(d);
         }
 
@@ -316,11 +344,13 @@ namespace Velvebex.P2pServer.Controllers
                     }
                     else if (cmd == 2)
                     {
-                        ProcCmdInitSave(udp, remoteIpe, buffer);
+                        lock (syncRoot)
+                            ProcCmdInitSave(udp, remoteIpe, buffer);
                     }
                     else if (cmd == 3)
                     {
-                        ProcCmdNotify(udp, remoteIpe, buffer);
+                        lock (syncRoot)
+                            ProcCmdNotify(udp, remoteIpe, buffer);
                     }
                     else if (cmd == 4)
                     {
@@ -334,12 +364,14 @@ namespace Velvebex.P2pServer.Controllers
                     else if (cmd == 7)
                     {
                         // Software发送连接转发服务器
-                        ProcCmdTransitConnectRequest(udp, remoteIpe, buffer);
+                        lock (syncRoot)
+                            ProcCmdTransitConnectRequest(udp, remoteIpe, buffer);
                     }
                     else if (cmd == 5)
                     {
                         // 设备向服务端连接
-                        ProcCmdTransitDeviceConnect(udp, remoteIpe, buffer);
+                        lock (syncRoot)
+                            ProcCmdTransitDeviceConnect(udp, remoteIpe, buffer);
                     }
                     else
                     {
@@ -833,7 +865,11 @@ namespace Velvebex.P2pServer.Controllers
                             {
                                 InitDeviceList();
                                 _lockDb = true;
-                                db.Devices.Add(device);
+                                // The reloaded context updates a stored device and inserts a new one; the device goes back in the list.
+                                db.Devices.AddOrUpdate(device);
+                                device = db.Devices.Find(device.GDID);
+                                if (!_DeviceList.Contains(device))
+                                    _DeviceList.Add(device);
                                 db.SaveChanges();
                                 _lockDb = false;
                                 saved = true;
@@ -853,7 +889,11 @@ namespace Velvebex.P2pServer.Controllers
                             {
                                 InitDeviceList();
                                 _lockDb = true;
-                                db.Devices.Add(device);
+                                // The reloaded context updates a stored device and inserts a new one; the device goes back in the list.
+                                db.Devices.AddOrUpdate(device);
+                                device = db.Devices.Find(device.GDID);
+                                if (!_DeviceList.Contains(device))
+                                    _DeviceList.Add(device);
                                 db.SaveChanges();
                                 _lockDb = false;
                                 saved = true;
@@ -966,6 +1006,10 @@ namespace Velvebex.P2pServer.Controllers
                 byte[] MacByte = new byte[6];
                 Array.Copy(buffer, 8, MacByte, 0, 6);
                 var macString = Utils.ConvertToString(MacByte);
+                // As in its other packets, the device signs this one with its key.
+                var device = _DeviceList.Find(item => item.PhysicalAddress == macString);
+                if (device == null || Utils.SimGen(cs, device.P2pKey.Value) != BitConverter.ToUInt32(buffer, 0))
+                    return;
 
                 var transit = _TransitList.Find(item => item.PhysicalAddress == macString);
                 if (transit != null && transit.PhysicalAddress == macString)

@@ -101,6 +101,17 @@ namespace Velvebex.P2pServer.WebApp.Controllers
             return WebUtils.Encrypt(wlog);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // Both contexts are made per request with the controller, so they are released with it.
+            if (disposing)
+            {
+                db1.Dispose();
+                db2.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         #region Log
         public static void ExceptionHandle(Exception ex)
         {
