@@ -865,11 +865,7 @@ namespace Velvebex.P2pServer.Controllers
                             {
                                 InitDeviceList();
                                 _lockDb = true;
-                                // The reloaded context updates a stored device and inserts a new one; the device goes back in the list.
-                                db.Devices.AddOrUpdate(device);
-                                device = db.Devices.Find(device.GDID);
-                                if (!_DeviceList.Contains(device))
-                                    _DeviceList.Add(device);
+                                device = AddOrUpdateReloadedDevice(device);
                                 db.SaveChanges();
                                 _lockDb = false;
                                 saved = true;
@@ -889,11 +885,7 @@ namespace Velvebex.P2pServer.Controllers
                             {
                                 InitDeviceList();
                                 _lockDb = true;
-                                // The reloaded context updates a stored device and inserts a new one; the device goes back in the list.
-                                db.Devices.AddOrUpdate(device);
-                                device = db.Devices.Find(device.GDID);
-                                if (!_DeviceList.Contains(device))
-                                    _DeviceList.Add(device);
+                                device = AddOrUpdateReloadedDevice(device);
                                 db.SaveChanges();
                                 _lockDb = false;
                                 saved = true;
@@ -935,6 +927,18 @@ namespace Velvebex.P2pServer.Controllers
                 Array.Copy(BitConverter.GetBytes(cs), 0, rt, 14, 4);
                 udp.Send(rt, rt.Length, remoteIpe);
             }
+        }
+
+        /// <summary>
+        /// The reloaded context updates a stored device and inserts a new one; the device goes back in the list.
+        /// </summary>
+        private Device AddOrUpdateReloadedDevice(Device device)
+        {
+            db.Devices.AddOrUpdate(device);
+            device = db.Devices.Find(device.GDID);
+            if (!_DeviceList.Contains(device))
+                _DeviceList.Add(device);
+            return device;
         }
 
         private void ProcCmdInit(UdpClient udp, IPEndPoint remoteIpe, byte[] buffer)
