@@ -52,7 +52,7 @@ namespace Velvebex.P2pServer.View
             InitializeComponent();
             _ports = new List<int>();
             remotePoint = new IPEndPoint(IPAddress.Any, 0);
-            udpPortNumericUpDown.Value = 5505;
+            udpPortNumericUpDown.Value = Utils.P2pServerDefaultPort;
             // A missing key converts to 0, which is below the control's Minimum of 1, so setting
             // Value throws.
             transitPortNumericUpDown.Value = Convert.ToInt32(ConfigurationManager.AppSettings["P2pTransitServerPort"]);

@@ -336,38 +336,38 @@ namespace Velvebex.P2pServer.Controllers
                 ushort cmd = 0;
                 if (buffer.Length >= 8)
                     cmd = BitConverter.ToUInt16(buffer, 6);
-                if (header2 == 920)
+                if (header2 == Utils.P2pHead)
                 {
-                    if (cmd == 1)
+                    if (cmd == Utils.P2pCmdInit)
                     {
                         ProcCmdInit(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 2)
+                    else if (cmd == Utils.P2pCmdInitSave)
                     {
                         lock (syncRoot)
                             ProcCmdInitSave(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 3)
+                    else if (cmd == Utils.P2pCmdNotify)
                     {
                         lock (syncRoot)
                             ProcCmdNotify(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 4)
+                    else if (cmd == Utils.P2pCmdConnectRequest)
                     {
                         ProcCmdConnectRequest(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 6)
+                    else if (cmd == Utils.P2pCmdReceiveConnectRequest)
                     {
                         // 接收设备发起网络发现的命令
                         ProcCmdReceiveConnectRequest(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 7)
+                    else if (cmd == Utils.P2pCmdTransitConnectRequest)
                     {
                         // Software发送连接转发服务器
                         lock (syncRoot)
                             ProcCmdTransitConnectRequest(udp, remoteIpe, buffer);
                     }
-                    else if (cmd == 5)
+                    else if (cmd == Utils.P2pCmdConnect)
                     {
                         // 设备向服务端连接
                         lock (syncRoot)
@@ -481,8 +481,8 @@ namespace Velvebex.P2pServer.Controllers
                     int _p2pKey = device.P2pKey.Value;
                     rc = Utils.SimGen(cs, _p2pKey);
                     Array.Copy(BitConverter.GetBytes(rc), 0, ot, 0, 4);
-                    Array.Copy(BitConverter.GetBytes((ushort)920), 0, ot, 4, 2);
-                    Array.Copy(BitConverter.GetBytes((ushort)4), 0, ot, 6, 2);
+                    Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, ot, 4, 2);
+                    Array.Copy(BitConverter.GetBytes(Utils.P2pCmdConnectRequest), 0, ot, 6, 2);
                     Array.Copy(BitConverter.GetBytes(cs), 0, ot, 24, 4);
                     {
                         udp.Send(ot, ot.Length, deviceIpe);
@@ -593,8 +593,8 @@ namespace Velvebex.P2pServer.Controllers
                     int _p2pKey = device.P2pKey.Value;
                     _rc = Utils.SimGen(cs, _p2pKey);
                     Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
-                    Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt, 4, 2);
-                    Array.Copy(BitConverter.GetBytes((ushort)4), 0, rt, 6, 2);
+                    Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
+                    Array.Copy(BitConverter.GetBytes(Utils.P2pCmdConnectRequest), 0, rt, 6, 2);
                     Array.Copy(BitConverter.GetBytes(cs), 0, rt, 24, 4);
                     {
                         for (int i = 0; i < 1; i++)
@@ -615,8 +615,8 @@ namespace Velvebex.P2pServer.Controllers
                     cs += rt2[8 + i];
                 }
                 Array.Copy(BitConverter.GetBytes(_rc), 0, rt2, 0, 4);
-                Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt2, 4, 2);
-                Array.Copy(BitConverter.GetBytes((ushort)4), 0, rt2, 6, 2);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt2, 4, 2);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pCmdConnectRequest), 0, rt2, 6, 2);
                 Array.Copy(BitConverter.GetBytes(cs), 0, rt2, 24, 4);
                 {
                     for (int i = 0; i < 1; i++)
@@ -711,8 +711,8 @@ namespace Velvebex.P2pServer.Controllers
                         int _p2pKey = d.P2pKey.Value;
                         _rc = Utils.SimGen(cs, _p2pKey);
                         Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
-                        Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt, 4, 2);
-                        Array.Copy(BitConverter.GetBytes((ushort)3), 0, rt, 6, 2);
+                        Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
+                        Array.Copy(BitConverter.GetBytes(Utils.P2pCmdNotify), 0, rt, 6, 2);
                         Array.Copy(BitConverter.GetBytes(cs), 0, rt, 14, 4);
                         {
                             for (int i = 0; i < 1; i++)
@@ -760,10 +760,10 @@ namespace Velvebex.P2pServer.Controllers
             {
                 cs += rt[8 + i];
             }
-            _rc = Utils.SimGen(cs, 2014072410u);
+            _rc = Utils.SimGen(cs, Utils.P2pRegKey);
             Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
-            Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt, 4, 2);
-            Array.Copy(BitConverter.GetBytes((ushort)16), 0, rt, 6, 2);
+            Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
+            Array.Copy(BitConverter.GetBytes(Utils.P2pCmdReg), 0, rt, 6, 2);
             Array.Copy(BitConverter.GetBytes(cs), 0, rt, 14, 4);
             serverBackgroundWorker.ReportProgress(0, string.Format("Send Reg cmd to Device {0} at {1}, {2}", macString, remoteIpe.Address.ToString(), remoteIpe.Port));
             for (int i = 0; i < 1; i++)
@@ -785,8 +785,8 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = Utils.SimGen(cs, p2pKey);
             if (cs2 == _rc)
             {
-                byte[] hb = new byte[16];
-                Array.Copy(buffer, 8, hb, 0, 16);
+                byte[] hb = new byte[Utils.P2pGuidLength];
+                Array.Copy(buffer, 8, hb, 0, Utils.P2pGuidLength);
                 var guid = new Guid(hb);
                 if (guid == Guid.Empty)
                 {
@@ -921,8 +921,8 @@ namespace Velvebex.P2pServer.Controllers
                 }
                 _rc = Utils.SimGen(cs, p2pKey);
                 Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
-                Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt, 4, 2);
-                Array.Copy(BitConverter.GetBytes((ushort)2), 0, rt, 6, 2);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pCmdInitSave), 0, rt, 6, 2);
                 Array.Copy(t, 0, rt, 8, 6);
                 Array.Copy(BitConverter.GetBytes(cs), 0, rt, 14, 4);
                 udp.Send(rt, rt.Length, remoteIpe);
@@ -953,8 +953,8 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = Utils.SimGen(cs, p2pKey);
             if (cs2 == _rc)
             {
-                byte[] hb = new byte[16];
-                Array.Copy(buffer, 8, hb, 0, 16);
+                byte[] hb = new byte[Utils.P2pGuidLength];
+                Array.Copy(buffer, 8, hb, 0, Utils.P2pGuidLength);
                 var guid = new Guid(hb);
                 if (guid == Guid.Empty || guid == Utils.InvalidGuid)
                 {
@@ -979,15 +979,15 @@ namespace Velvebex.P2pServer.Controllers
                 }
                 byte[] rt = new byte[28];
                 cs = 0;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Utils.P2pGuidLength; i++)
                 {
                     cs += hb[i];
                 }
                 _rc = Utils.SimGen(cs, p2pKey);
                 Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
-                Array.Copy(BitConverter.GetBytes((ushort)920), 0, rt, 4, 2);
-                Array.Copy(BitConverter.GetBytes((ushort)1), 0, rt, 6, 2);
-                Array.Copy(hb, 0, rt, 8, 16);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
+                Array.Copy(BitConverter.GetBytes(Utils.P2pCmdInit), 0, rt, 6, 2);
+                Array.Copy(hb, 0, rt, 8, Utils.P2pGuidLength);
                 Array.Copy(BitConverter.GetBytes(cs), 0, rt, 24, 4);
                 udp.Send(rt, rt.Length, remoteIpe);
                 serverBackgroundWorker.ReportProgress(0, string.Format("Device {0} Init.", guid.ToString()));

@@ -101,14 +101,13 @@ namespace Velvebex.P2pServer.Controllers
 
         public static byte[] ConvertToByte(String macString)
         {
-            // P2pGuidLength is 16 here and serves as the hex radix; the input needs at least
-            // twelve hex characters.
-            return new[] { Convert.ToByte(macString.Substring(0, 2), P2pGuidLength),
-                Convert.ToByte(macString.Substring(2, 2), P2pGuidLength),
-                Convert.ToByte(macString.Substring(4, 2), P2pGuidLength),
-                Convert.ToByte(macString.Substring(6, 2), P2pGuidLength),
-                Convert.ToByte(macString.Substring(8, 2), P2pGuidLength),
-                Convert.ToByte(macString.Substring(10, 2), P2pGuidLength) };
+            // The input needs at least twelve hex characters.
+            return new[] { Convert.ToByte(macString.Substring(0, 2), 16),
+                Convert.ToByte(macString.Substring(2, 2), 16),
+                Convert.ToByte(macString.Substring(4, 2), 16),
+                Convert.ToByte(macString.Substring(6, 2), 16),
+                Convert.ToByte(macString.Substring(8, 2), 16),
+                Convert.ToByte(macString.Substring(10, 2), 16) };
         }
 
         /// <summary>
