@@ -53,7 +53,7 @@ namespace Velvebex.P2pServer.Controllers
                 db.Dispose();
             db = new P2pServerContext();
             _DeviceList = db.Devices.Where(x => x.LastUpdatedDate >= startDate).ToList();
-            Velvebex.Common.SysUtils.WriteLog(string.Format("InitDeviceList, cost {0}ms", (DateTime.Now - start).TotalMilliseconds));
+            SysUtils.WriteLog(string.Format("InitDeviceList, cost {0}ms", (DateTime.Now - start).TotalMilliseconds));
         }
 
         public IPEndPoint TransitServerIpe
@@ -209,17 +209,17 @@ namespace Velvebex.P2pServer.Controllers
                             rebuild = true;
                             i++;
                             // Update original values from the database 
-                            ((DbUpdateException)ex).Entries.ToList().ForEach(entry =>
+                            ex.Entries.ToList().ForEach(entry =>
                             {
                                 var databaseValues = entry.GetDatabaseValues();
                                 if (databaseValues != null)
                                 {
                                     entry.OriginalValues.SetValues(databaseValues);
-                                    Velvebex.Common.SysUtils.WriteLog(string.Format("SaveDevice DbUpdateConcurrencyException"));
+                                    SysUtils.WriteLog("SaveDevice DbUpdateConcurrencyException");
                                 }
                                 else
                                 {
-                                    Velvebex.Common.SysUtils.WriteLog(string.Format("SaveDevice DbUpdateConcurrencyException, GetDatabaseValues NULL"));
+                                    SysUtils.WriteLog("SaveDevice DbUpdateConcurrencyException, GetDatabaseValues NULL");
                                 }
                             });
                             ExceptionHandle(ex);
@@ -302,7 +302,6 @@ namespace Velvebex.P2pServer.Controllers
 
         private void PushDeviceOffMessage(Device d)
         {
-            var url = this.DeviceOffPushUrl;
             var wc = new WebClient();
             wc.Credentials = CredentialCache.DefaultCredentials;
             wc.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
@@ -314,11 +313,11 @@ namespace Velvebex.P2pServer.Controllers
             nvc.Add("id", json);
             try
             {
-                wc.UploadValues(url, nvc);
+                wc.UploadValues(this.DeviceOffPushUrl, nvc);
             }
             catch (Exception ex)
             {
-                Velvebex.Common.SysUtils.WriteLog(ex.Message + Environment.NewLine + ex.StackTrace);
+                SysUtils.WriteLog(ex.Message + Environment.NewLine + ex.StackTrace);
             }
             wc.Dispose();
         }
@@ -478,8 +477,7 @@ namespace Velvebex.P2pServer.Controllers
                     {
                         cs += ot[8 + i];
                     }
-                    int _p2pKey = device.P2pKey.Value;
-                    rc = Utils.SimGen(cs, _p2pKey);
+                    rc = Utils.SimGen(cs, device.P2pKey.Value);
                     Array.Copy(BitConverter.GetBytes(rc), 0, ot, 0, 4);
                     Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, ot, 4, 2);
                     Array.Copy(BitConverter.GetBytes(Utils.P2pCmdConnectRequest), 0, ot, 6, 2);
@@ -516,8 +514,7 @@ namespace Velvebex.P2pServer.Controllers
                 var device = _DeviceList.Find(item => item.PhysicalAddress == macString);
                 if (device != null && device.PhysicalAddress == macString)
                 {
-                    int _p2pKey = device.P2pKey.Value;
-                    cs2 = Utils.SimGen(cs, _p2pKey);
+                    cs2 = Utils.SimGen(cs, device.P2pKey.Value);
                     if (cs2 == _rc)
                     {
                         // 接收到数据的验证是正确的
@@ -590,8 +587,7 @@ namespace Velvebex.P2pServer.Controllers
                     {
                         cs += rt[8 + i];
                     }
-                    int _p2pKey = device.P2pKey.Value;
-                    _rc = Utils.SimGen(cs, _p2pKey);
+                    _rc = Utils.SimGen(cs, device.P2pKey.Value);
                     Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
                     Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
                     Array.Copy(BitConverter.GetBytes(Utils.P2pCmdConnectRequest), 0, rt, 6, 2);
@@ -631,13 +627,13 @@ namespace Velvebex.P2pServer.Controllers
 
         private void ExceptionHandle(Exception ex)
         {
-            Velvebex.Common.SysUtils.WriteLog(ex.Message + Environment.NewLine + ex.Source + Environment.NewLine + ex.StackTrace);
+            SysUtils.WriteLog(ex.Message + Environment.NewLine + ex.Source + Environment.NewLine + ex.StackTrace);
             if (ex.InnerException != null)
             {
-                Velvebex.Common.SysUtils.WriteLog(ex.InnerException.Message + Environment.NewLine + ex.InnerException.StackTrace);
+                SysUtils.WriteLog(ex.InnerException.Message + Environment.NewLine + ex.InnerException.StackTrace);
                 if (ex.InnerException.InnerException != null)
                 {
-                    Velvebex.Common.SysUtils.WriteLog(ex.InnerException.InnerException.Message + Environment.NewLine + ex.InnerException.InnerException.StackTrace);
+                    SysUtils.WriteLog(ex.InnerException.InnerException.Message + Environment.NewLine + ex.InnerException.InnerException.StackTrace);
                 }
             }
         }
@@ -656,8 +652,7 @@ namespace Velvebex.P2pServer.Controllers
                 byte[] ip = new byte[4];
                 Array.Copy(buffer, 14, ip, 0, 4);
                 var macString = Utils.ConvertToString(hb);
-                uint _rc;
-                _rc = 0;
+                uint _rc = 0;
                 bool result = false;
                 Device d = null;
                 try
@@ -669,10 +664,10 @@ namespace Velvebex.P2pServer.Controllers
                         d = context.Devices.FirstOrDefault(item => item.PhysicalAddress == macString);
                         if (d != null)
                         {
-                            Velvebex.Common.SysUtils.WriteLog(string.Format("Find {0}, result {1} in DB, cost {2}ms", macString, d.PhysicalAddress, (DateTime.Now - dstart).TotalMilliseconds));
+                            SysUtils.WriteLog(string.Format("Find {0}, result {1} in DB, cost {2}ms", macString, d.PhysicalAddress, (DateTime.Now - dstart).TotalMilliseconds));
                             result = true;
                             _DeviceList.Add(d);
-                            Velvebex.Common.SysUtils.WriteLog(string.Format("Add {0}, result {1}", macString, d.PhysicalAddress));
+                            SysUtils.WriteLog(string.Format("Add {0}, result {1}", macString, d.PhysicalAddress));
                         }
                     }
                     else
@@ -708,8 +703,7 @@ namespace Velvebex.P2pServer.Controllers
                         {
                             cs += rt[8 + i];
                         }
-                        int _p2pKey = d.P2pKey.Value;
-                        _rc = Utils.SimGen(cs, _p2pKey);
+                        _rc = Utils.SimGen(cs, d.P2pKey.Value);
                         Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
                         Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
                         Array.Copy(BitConverter.GetBytes(Utils.P2pCmdNotify), 0, rt, 6, 2);
@@ -729,7 +723,7 @@ namespace Velvebex.P2pServer.Controllers
                         {
                             sb.AppendFormat("{0},", buffer[i].ToString("X").PadLeft(2, '0'));
                         }
-                        Velvebex.Common.SysUtils.WriteLog(sb.ToString());
+                        SysUtils.WriteLog(sb.ToString());
                         SendRegCmd(udp, remoteIpe, buffer);
                     }
                 }
@@ -747,11 +741,8 @@ namespace Velvebex.P2pServer.Controllers
         {
             byte[] hb = new byte[6];
             Array.Copy(buffer, 8, hb, 0, 6);
-            byte[] ip = new byte[4];
-            Array.Copy(buffer, 14, ip, 0, 4);
             var macString = Utils.ConvertToString(hb);
-            uint _rc;
-            _rc = 0;
+            uint _rc = 0;
 
             byte[] rt = new byte[18];
             Array.Copy(hb, 0, rt, 8, 6);
@@ -825,7 +816,7 @@ namespace Velvebex.P2pServer.Controllers
                     device.GDID = guid;
                     device.CreateDate = DateTime.Now;
                     db.Devices.Add(device);
-                    Velvebex.Common.SysUtils.WriteLog(string.Format("New Device Add {0}, {1}", macString, guid));
+                    SysUtils.WriteLog(string.Format("New Device Add {0}, {1}", macString, guid));
                     _lockDb = false;
                 }
                 device.PhysicalAddress = macString;
@@ -904,7 +895,7 @@ namespace Velvebex.P2pServer.Controllers
                     while (rebuild == true);
                     if (saved)
                     {
-                        Velvebex.Common.SysUtils.WriteLog(string.Format("New Device Add {0}, {1}, Success. at {2}, port:{3}, p2pKey={4}", macString, guid, device.IpAddress, device.IpPort, (uint)device.P2pKey.Value));
+                        SysUtils.WriteLog(string.Format("New Device Add {0}, {1}, Success. at {2}, port:{3}, p2pKey={4}", macString, guid, device.IpAddress, device.IpPort, (uint)device.P2pKey.Value));
                     }
                 }
                 catch (Exception ex)
@@ -958,7 +949,7 @@ namespace Velvebex.P2pServer.Controllers
                 var guid = new Guid(hb);
                 if (guid == Guid.Empty || guid == Utils.InvalidGuid)
                 {
-                    guid = System.Guid.NewGuid();
+                    guid = Guid.NewGuid();
                     hb = guid.ToByteArray();
                 }
                 else
@@ -972,7 +963,7 @@ namespace Velvebex.P2pServer.Controllers
                         if (macString != device.PhysicalAddress)
                         {
                             SysUtils.WriteLog(string.Format("repeat guid {0}, {1}", macString, guid));
-                            guid = System.Guid.NewGuid();
+                            guid = Guid.NewGuid();
                             hb = guid.ToByteArray();
                         }
                     }

@@ -31,8 +31,8 @@ namespace Velvebex.P2pServer.WebApp.Controllers
             {
                 ExceptionHandle(e);
             }
-            var d1 = (Device)null;
-            var d2 = (Device)null;
+            Device d1 = null;
+            Device d2 = null;
             var d1_ok = false;
 
             #region 尝试从服务器二取得最后更新记录
