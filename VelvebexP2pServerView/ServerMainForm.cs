@@ -264,8 +264,8 @@ namespace Velvebex.P2pServer.View
         {
             // Before the first start there is no server to report on.
             if (control == null) return;
-            int devcices = control.DeviceList.Count;
-            int onlies = 0;
+            int devices = control.DeviceList.Count;
+            int online_devices = 0;
             int transits = control.TransitList.Count;
             int online_transits = 0;
             DateTime now = DateTime.Now;
@@ -277,7 +277,7 @@ namespace Velvebex.P2pServer.View
                     TimeSpan ts = now - sd.LastUpdatedDate;
                     // Online means updated under 30 minutes ago; 29.9 minutes counts, 30 does not.
                     if (ts.TotalMinutes < 30)
-                        onlies++;
+                        online_devices++;
                 }
                 online_transits = 0;
                 foreach (Transit t in control.TransitList)
@@ -290,7 +290,7 @@ namespace Velvebex.P2pServer.View
             // The transit figure reported is the online count, not the total list size.
             transits = online_transits;
             string status = String.Format("Devices:{0}, online:{1}, transit:{2}, R:{3}, RR:{4}, TR:{5} at {6}",
-                devcices, onlies, transits, control.Status.ConnectRequest, control.Status.ReceiveConnectRequest, control.Status.TransitConnectRequest, now.ToLongTimeString());
+                devices, online_devices, transits, control.Status.ConnectRequest, control.Status.ReceiveConnectRequest, control.Status.TransitConnectRequest, now.ToLongTimeString());
             e.Result = status;
         }
 

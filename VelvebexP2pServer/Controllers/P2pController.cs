@@ -329,13 +329,13 @@ namespace Velvebex.P2pServer.Controllers
             try
             {
                 buffer = udp.Receive(ref remoteIpe);
-                ushort header2 = 0;
+                ushort head = 0;
                 if (buffer.Length >= 6)
-                    header2 = BitConverter.ToUInt16(buffer, 4);
+                    head = BitConverter.ToUInt16(buffer, 4);
                 ushort cmd = 0;
                 if (buffer.Length >= 8)
                     cmd = BitConverter.ToUInt16(buffer, 6);
-                if (header2 == Utils.P2pHead)
+                if (head == Utils.P2pHead)
                 {
                     if (cmd == Utils.P2pCmdInit)
                     {
@@ -505,12 +505,12 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = BitConverter.ToUInt32(buffer, 20);
             if (cs == cs2)
             {
-                byte[] b6 = new byte[6];
+                byte[] mac = new byte[6];
                 byte[] ip = new byte[4];
                 Array.Copy(buffer, 8, ip, 0, 4);
                 IPEndPoint dstIpe = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(buffer, 12));
-                Array.Copy(buffer, 14, b6, 0, 6);
-                var macString = Utils.ConvertToString(b6);
+                Array.Copy(buffer, 14, mac, 0, 6);
+                var macString = Utils.ConvertToString(mac);
                 var device = _DeviceList.Find(item => item.PhysicalAddress == macString);
                 if (device != null && device.PhysicalAddress == macString)
                 {
@@ -540,7 +540,7 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = BitConverter.ToUInt32(buffer, 22);
             if (cs == cs2)
             {
-                byte[] b6 = new byte[6];
+                byte[] mac = new byte[6];
                 byte[] ip = new byte[4];
                 byte[] port = new byte[4];
                 byte[] lip = new byte[4];
@@ -553,8 +553,8 @@ namespace Velvebex.P2pServer.Controllers
                 IPAddress localip = IPAddress.Any;
                 int localport = 0;
                 IPEndPoint localdstIpe = new IPEndPoint(IPAddress.Any, 0);
-                Array.Copy(buffer, 8, b6, 0, 6);
-                var macString = Utils.ConvertToString(b6);
+                Array.Copy(buffer, 8, mac, 0, 6);
+                var macString = Utils.ConvertToString(mac);
                 var device = _DeviceList.Find(item => item.PhysicalAddress == macString);
                 if (device != null && device.PhysicalAddress == macString)
                 {
@@ -647,11 +647,11 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = BitConverter.ToUInt32(buffer, 20);
             if (cs == cs2)
             {
-                byte[] hb = new byte[6];
-                Array.Copy(buffer, 8, hb, 0, 6);
+                byte[] mac = new byte[6];
+                Array.Copy(buffer, 8, mac, 0, 6);
                 byte[] ip = new byte[4];
                 Array.Copy(buffer, 14, ip, 0, 4);
-                var macString = Utils.ConvertToString(hb);
+                var macString = Utils.ConvertToString(mac);
                 uint _rc = 0;
                 bool result = false;
                 Device d = null;
@@ -739,13 +739,13 @@ namespace Velvebex.P2pServer.Controllers
         /// </summary>
         private void SendRegCmd(UdpClient udp, IPEndPoint remoteIpe, byte[] buffer)
         {
-            byte[] hb = new byte[6];
-            Array.Copy(buffer, 8, hb, 0, 6);
-            var macString = Utils.ConvertToString(hb);
+            byte[] mac = new byte[6];
+            Array.Copy(buffer, 8, mac, 0, 6);
+            var macString = Utils.ConvertToString(mac);
             uint _rc = 0;
 
             byte[] rt = new byte[18];
-            Array.Copy(hb, 0, rt, 8, 6);
+            Array.Copy(mac, 0, rt, 8, 6);
             uint cs = 0;
             for (int i = 0; i < 6; i++)
             {
@@ -776,9 +776,9 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = Utils.SimGen(cs, p2pKey);
             if (cs2 == _rc)
             {
-                byte[] hb = new byte[Utils.P2pGuidLength];
-                Array.Copy(buffer, 8, hb, 0, Utils.P2pGuidLength);
-                var guid = new Guid(hb);
+                byte[] guidBytes = new byte[Utils.P2pGuidLength];
+                Array.Copy(buffer, 8, guidBytes, 0, Utils.P2pGuidLength);
+                var guid = new Guid(guidBytes);
                 if (guid == Guid.Empty)
                 {
                     return;
@@ -944,13 +944,13 @@ namespace Velvebex.P2pServer.Controllers
             uint cs2 = Utils.SimGen(cs, p2pKey);
             if (cs2 == _rc)
             {
-                byte[] hb = new byte[Utils.P2pGuidLength];
-                Array.Copy(buffer, 8, hb, 0, Utils.P2pGuidLength);
-                var guid = new Guid(hb);
+                byte[] guidBytes = new byte[Utils.P2pGuidLength];
+                Array.Copy(buffer, 8, guidBytes, 0, Utils.P2pGuidLength);
+                var guid = new Guid(guidBytes);
                 if (guid == Guid.Empty || guid == Utils.InvalidGuid)
                 {
                     guid = Guid.NewGuid();
-                    hb = guid.ToByteArray();
+                    guidBytes = guid.ToByteArray();
                 }
                 else
                 {
@@ -964,7 +964,7 @@ namespace Velvebex.P2pServer.Controllers
                         {
                             SysUtils.WriteLog(string.Format("repeat guid {0}, {1}", macString, guid));
                             guid = Guid.NewGuid();
-                            hb = guid.ToByteArray();
+                            guidBytes = guid.ToByteArray();
                         }
                     }
                 }
@@ -972,13 +972,13 @@ namespace Velvebex.P2pServer.Controllers
                 cs = 0;
                 for (int i = 0; i < Utils.P2pGuidLength; i++)
                 {
-                    cs += hb[i];
+                    cs += guidBytes[i];
                 }
                 _rc = Utils.SimGen(cs, p2pKey);
                 Array.Copy(BitConverter.GetBytes(_rc), 0, rt, 0, 4);
                 Array.Copy(BitConverter.GetBytes(Utils.P2pHead), 0, rt, 4, 2);
                 Array.Copy(BitConverter.GetBytes(Utils.P2pCmdInit), 0, rt, 6, 2);
-                Array.Copy(hb, 0, rt, 8, Utils.P2pGuidLength);
+                Array.Copy(guidBytes, 0, rt, 8, Utils.P2pGuidLength);
                 Array.Copy(BitConverter.GetBytes(cs), 0, rt, 24, 4);
                 udp.Send(rt, rt.Length, remoteIpe);
                 serverBackgroundWorker.ReportProgress(0, string.Format("Device {0} Init.", guid.ToString()));

@@ -33,7 +33,7 @@ namespace Velvebex.P2pServer.WebApp.Controllers
             }
             Device d1 = null;
             Device d2 = null;
-            var d1_ok = false;
+            var d2_ok = false;
 
             #region 尝试从服务器二取得最后更新记录
             // An empty address, including one left empty by a failed decrypt, skips both lookups
@@ -47,7 +47,7 @@ namespace Velvebex.P2pServer.WebApp.Controllers
                     {
                         var ts = DateTime.Now - d2.LastUpdatedDate;
                         if (ts.TotalSeconds < 120)
-                            d1_ok = true;
+                            d2_ok = true;
                     }
                 }
                 catch (Exception e)
@@ -57,7 +57,7 @@ namespace Velvebex.P2pServer.WebApp.Controllers
 
                 // Server one is queried only when server two's record is missing, failed to load
                 // or is 120 seconds or older; otherwise d1 stays null and t1 stays MinValue.
-                if (!d1_ok)
+                if (!d2_ok)
                 {
                     try
                     {
