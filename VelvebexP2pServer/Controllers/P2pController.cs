@@ -465,13 +465,13 @@ namespace Velvebex.P2pServer.Controllers
                     port = device.IpPort ?? 0;
                     deviceIpe = new IPEndPoint(ip, port);
                     transit.DeviceEndPoint = deviceIpe;
-                    byte[] obyte = transitServerIpe.Address.GetAddressBytes();
-                    byte[] oport = BitConverter.GetBytes(transitServerIpe.Port);
+                    byte[] transitIp = transitServerIpe.Address.GetAddressBytes();
+                    byte[] transitPort = BitConverter.GetBytes(transitServerIpe.Port);
                     byte[] ot = new byte[28];
-                    Array.Copy(obyte, 0, ot, 8, 4);
-                    Array.Copy(oport, 0, ot, 12, 4);
-                    Array.Copy(obyte, 0, ot, 16, 4);
-                    Array.Copy(oport, 0, ot, 20, 4);
+                    Array.Copy(transitIp, 0, ot, 8, 4);
+                    Array.Copy(transitPort, 0, ot, 12, 4);
+                    Array.Copy(transitIp, 0, ot, 16, 4);
+                    Array.Copy(transitPort, 0, ot, 20, 4);
                     cs = 0;
                     for (int i = 0; i < 16; i++)
                     {
